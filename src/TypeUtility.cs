@@ -20,7 +20,7 @@ namespace FensaZo.Common
             if (attr != null)
             {
                 if (attr.ConstructorArguments.Count > paramIndex)
-                    return attr.ConstructorArguments[paramIndex];
+                    return attr.ConstructorArguments[paramIndex].Value;
             }
             return null;
         }

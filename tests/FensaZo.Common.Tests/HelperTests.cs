@@ -71,6 +71,15 @@ namespace FensaZo.Common.Tests
         }
 
         [Fact]
+        public void AttributeArgumentValueOrNull()
+        {
+            var row = new ShopRow();
+            Assert.Equal("shops", TypeUtility.GetCustomAttributeConstructorParamValue(row, "TableAttribute", 0));
+            Assert.Null(TypeUtility.GetCustomAttributeConstructorParamValue(new ShopView(), "TableAttribute", 0));
+            Assert.Null(TypeUtility.GetCustomAttributeConstructorParamValue(row, "TableAttribute", 1));
+        }
+
+        [Fact]
         public void SetPropertiesValueByName()
         {
             var row = new ShopRow { Name = "a" };
