@@ -13,6 +13,8 @@ namespace FensaZo.Common
     {
         private static HashSet<string> keySet = new HashSet<string>();
 
+        private static readonly object keyLock = new object();
+
         private static MemoryCache objCache = new MemoryCache(new MemoryCacheOptions());
 
         /// <summary>
@@ -34,7 +36,7 @@ namespace FensaZo.Common
         /// <returns></returns>
         public static void SetCache(string cacheKey, object objObject, int validMinutes)
         {
-            keySet.Add(cacheKey);
+            lock (keyLock) keySet.Add(cacheKey);
             // Zero or negative minutes means one day (1440 minutes).
             if (!(validMinutes > 0))
                 validMinutes = 1440;
@@ -64,7 +66,7 @@ namespace FensaZo.Common
         public static void RemoveKeyCache(string key)
         {
             objCache.Remove(key);
-            keySet.Remove(key);
+            lock (keyLock) keySet.Remove(key);
         }
 
         /// <summary>
@@ -72,16 +74,19 @@ namespace FensaZo.Common
         /// </summary>
         public static void RemoveAllCache()
         {
-            if (keySet.Count > 0)
+            lock (keyLock)
             {
-                foreach (var key in keySet)
+                if (keySet.Count > 0)
                 {
-                    objCache.Remove(key);
+                    foreach (var key in keySet)
+                    {
+                        objCache.Remove(key);
+                    }
                 }
+                // The set is replaced rather than cleared, so a set already returned by GetAllKey
+                // keeps the old keys.
+                keySet = new System.Collections.Generic.HashSet<string>();
             }
-            // The set is replaced rather than cleared, so a set already returned by GetAllKey
-            // keeps the old keys.
-            keySet = new System.Collections.Generic.HashSet<string>();
         }
 
         public static IEnumerable<string> GetAllKey()

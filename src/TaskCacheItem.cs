@@ -76,19 +76,23 @@ namespace FensaZo.Common
                     // Age is measured from when the last computation started. With validTime 5 and
                     // a run started at minute 0, the first call after minute 5 launches a refresh
                     // but still returns the earlier result.
-                    if (cacheItem.DataTime.AddMinutes(validTime) < DateTime.Now)
+                    lock (cacheItem)
                     {
-                        cacheItem.History = cacheItem.TaskObject.Result;
-                        // A new run starts only after the previous one has completed, so at most
-                        // one refresh per item is in flight.
-                        if (cacheItem.TaskObject.Status == TaskStatus.RanToCompletion)
+                        if (cacheItem.DataTime.AddMinutes(validTime) < DateTime.Now)
                         {
-                            cacheItem.TaskObject = Task.Run(() =>
+                            // A new run starts only after the previous one has completed, so at most
+                            // one refresh per item is in flight. Its result is kept as History; a
+                            // running or failed refresh leaves History as it is.
+                            if (cacheItem.TaskObject.Status == TaskStatus.RanToCompletion)
                             {
-                                cacheItem.DataTime = DateTime.Now;
-                                newResult =function();
-                                return newResult;
-                            });
+                                cacheItem.History = cacheItem.TaskObject.Result;
+                                cacheItem.TaskObject = Task.Run(() =>
+                                {
+                                    cacheItem.DataTime = DateTime.Now;
+                                    newResult =function();
+                                    return newResult;
+                                });
+                            }
                         }
                     }
                 }

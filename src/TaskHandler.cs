@@ -65,7 +65,7 @@ namespace FensaZo.Common
             {
                 // Cancellation during a delay throws TaskCanceledException, which lands here, so
                 // the returned task completes normally instead of cancelled.
-                logger.LogError(ex.ToString());
+                logger?.LogError(ex.ToString());
                 return;
             }
         }

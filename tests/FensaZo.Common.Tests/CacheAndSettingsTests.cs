@@ -37,6 +37,11 @@ namespace FensaZo.Common.Tests
             CacheHelper.RemoveAllCache();
             Assert.False(CacheHelper.Exist("n"));
             Assert.Empty(CacheHelper.GetAllKey());
+
+            // Keys set from several threads at once all reach the key set.
+            Parallel.For(0, 50000, i => CacheHelper.SetCache("p" + i, i, 1));
+            Assert.Equal(50000, CacheHelper.GetAllKey().Count());
+            CacheHelper.RemoveAllCache();
         }
 
         [Fact]
@@ -111,6 +116,15 @@ namespace FensaZo.Common.Tests
             string key = "task-" + Guid.NewGuid();
             Assert.ThrowsAny<Exception>(() => TaskCacheItem<int>.TaskRun(key, false, () => throw new InvalidOperationException()));
             Assert.False(CacheHelper.Exist(key));
+
+            // A failed refresh leaves the last good result in use.
+            int calls = 0;
+            Func<int> flaky = () => calls++ == 0 ? 1 : throw new InvalidOperationException();
+            string staleKey = "task-" + Guid.NewGuid();
+            TaskCacheItem<int>.TaskRun(staleKey, false, flaky, 60, 0);
+            Assert.Equal(1, TaskCacheItem<int>.TaskRun(staleKey, false, out var item, flaky, 60, 0));
+            Assert.Throws<AggregateException>(() => item.TaskObject.Wait());
+            Assert.Equal(1, TaskCacheItem<int>.TaskRun(staleKey, false, flaky, 60, 0));
         }
     }
 }

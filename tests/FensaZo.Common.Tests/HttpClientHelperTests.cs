@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -147,6 +148,9 @@ namespace FensaZo.Common.Tests
             Assert.Equal(0, stream.Position);
             Assert.Equal(LocalServer.Big, stream.ToArray());
             Assert.Equal((20000L, 20000L), progress.Last());
+
+            var decoded = await HttpClientHelper.AsyncGetStream(server.Url + "br", null);
+            Assert.Equal(LocalServer.Json, Encoding.UTF8.GetString(decoded.ToArray()));
         }
 
         [Fact]
@@ -245,6 +249,10 @@ namespace FensaZo.Common.Tests
             Assert.Equal(2, HttpClientHelper.GetWithHeader<Item>(server.Url + "json", headers).Count);
             AssertReceived("GET", "/json");
             Assert.Equal("shop", server.CallerHeader);
+
+            // Each call releases its client, so no connection to the server stays open.
+            int port = new Uri(server.Url).Port;
+            Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(), it => it.RemoteEndPoint.Port == port && it.State == TcpState.Established);
         }
 
         [Fact]

@@ -34,6 +34,10 @@ namespace FensaZo.Common.Tests
             AssertPlainXml(xml);
             Assert.Contains("<Name>Tea</Name>", xml);
             Assert.Equal(xml, XmlSerializerHelper.Serialize(order, Encoding.UTF8));
+
+            string latin = XmlSerializerHelper.Serialize(new Order { Name = "Café" }, Encoding.Latin1);
+            Assert.StartsWith("<?xml version=\"1.0\" encoding=\"iso-8859-1\"?>", latin);
+            Assert.Contains("<Name>Café</Name>", latin);
         }
 
         [Fact]

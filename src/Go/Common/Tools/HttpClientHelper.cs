@@ -42,9 +42,9 @@ namespace Go.Common.Tools
     }
 
     /// <summary>
-    /// Static helpers over RestSharp. Each call builds a new RestClient, and every request method
-    /// writes its trace log in a finally block, so an entry is written whether the call returns or
-    /// throws.
+    /// Static helpers over RestSharp. Each call builds a new RestClient and disposes it, and every
+    /// request method writes its trace log in a finally block, so an entry is written whether the
+    /// call returns or throws.
     /// </summary>
     public class HttpClientHelper
     {
@@ -147,7 +147,7 @@ namespace Go.Common.Tools
         public static async Task<byte[]> AsyncGetBytes(string url)
         {
             var request = new RestRequest(url, Method.Get);
-            var client = new RestClient(configure);
+            using var client = new RestClient(configure);
             var response = await client.ExecuteAsync(request);
             // Only 200 counts as success. Any other status, including other 2xx codes, throws with
             // status and body in the message.
@@ -208,7 +208,7 @@ namespace Go.Common.Tools
                 }
                 // Rewinds so the caller reads the downloaded data from the start.
                 raw.Seek(0, SeekOrigin.Begin);
-                if (string.IsNullOrEmpty(contentEncoding))
+                if (!string.IsNullOrEmpty(contentEncoding))
                 {
                     raw = DecompressedStream(raw, contentEncoding);
                 }
@@ -221,7 +221,9 @@ namespace Go.Common.Tools
                 };
             };
 
-            var client = new RestClient();
+            // The handler must not decode the body itself: that drops Content-Length and
+            // Content-Encoding, which the writer above reads.
+            using var client = new RestClient(new RestClientOptions { AutomaticDecompression = DecompressionMethods.None });
             await client.GetAsync(request);
 
             NLog.LogManager.GetCurrentClassLogger().Trace($"AsyncGetStream  {raw.Length} contentEncoding={contentEncoding} ");
@@ -297,7 +299,7 @@ namespace Go.Common.Tools
                     }
                     else request.AddParameter("", data, ParameterType.RequestBody);
                 }
-                var client = new RestClient();
+                using var client = new RestClient();
                 var response = await client.ExecuteAsync(request, cancellationToken);
                 responseHeaders = response.Headers;
                 // A non-OK status raises HttpRequestException from ResloveResponse. Decode and
@@ -404,7 +406,7 @@ namespace Go.Common.Tools
                 {
                     request.AddParameter("", data, ParameterType.RequestBody);
                 }
-                var client = new RestClient();
+                using var client = new RestClient();
                 // Blocks the calling thread until the request completes.
                 var response = client.ExecuteAsync(request).Result;
                 responseHeaders = response.Headers;
@@ -460,7 +462,7 @@ namespace Go.Common.Tools
                     request.AddParameter("application/json", data, ParameterType.RequestBody);
                 }
 
-                var client = new RestClient();
+                using var client = new RestClient();
                 var response = await client.ExecuteAsync(request, cancellationToken);
 
                 httpResponse.Headers = response.Headers;
@@ -531,7 +533,7 @@ namespace Go.Common.Tools
                 headers = InitHeaders(request, headers, json);
                 if (headers == null || !headers.ContainsKey("Accept-Encoding")) request.AddHeader("Accept-Encoding", "gzip, deflate, br");
                 if (headers == null || !headers.ContainsKey("Accept")) request.AddHeader("Accept", "*/*");
-                var client = new RestClient();
+                using var client = new RestClient();
                 var response = await client.ExecuteAsync(request, cancellationToken);
                 responseHeaders = response.Headers;
                 return ResloveResponse<T>(out result, out contentLength, response);
@@ -632,7 +634,8 @@ namespace Go.Common.Tools
                     {
                         brotli.CopyTo(uncompressed);
                     }
-                    return uncompressed;
+                    // A copy, open and at its start, as uncompressed is disposed on return.
+                    return new MemoryStream(uncompressed.ToArray());
                 }
             }
             NLog.LogManager.GetCurrentClassLogger().Error("DecompressedStream 未支持 " + contentEncoding);
@@ -662,7 +665,7 @@ namespace Go.Common.Tools
                 headers = InitHeaders(request, headers, string.Empty);
                 if (headers == null || !headers.ContainsKey("Accept-Encoding")) request.AddHeader("Accept-Encoding", "gzip, deflate, br");
                 if (headers == null || !headers.ContainsKey("Accept")) request.AddHeader("Accept", "*/*");
-                var client = new RestClient();
+                using var client = new RestClient();
                 var response = await client.ExecuteAsync(request, cancellationToken);
                 responseHeaders = response.Headers;
                 return ResloveResponse<T>(out result, out contentLength, response);
@@ -703,7 +706,7 @@ namespace Go.Common.Tools
                 if (headers == null || !headers.ContainsKey("Accept-Encoding")) request.AddHeader("Accept-Encoding", "gzip, deflate, br");
                 if (headers == null || !headers.ContainsKey("Accept")) request.AddHeader("Accept", "*/*");
 
-                var client = new RestClient();
+                using var client = new RestClient();
                 // Synchronous Execute blocks the calling thread until the response arrives.
                 var response = client.Execute(request);
                 responseHeaders = response.Headers;
