@@ -29,8 +29,7 @@ namespace FensaZo.Common
         /// <returns></returns>
         public static T TaskRun(string key,bool forceReal, Func<T> function,int cacheTime=60,int validTime=5)
         {
-            TaskCacheItem<T> taskCacheItemOut;
-            return TaskRun(key, forceReal,out taskCacheItemOut, function, cacheTime, validTime);
+            return TaskRun(key, forceReal, out _, function, cacheTime, validTime);
         }
         /// <summary>
         /// The first call for a key blocks until function returns. Later calls return the last
@@ -45,18 +44,14 @@ namespace FensaZo.Common
                 // entry.
                 if (!forceReal)
                     cacheItem = CacheHelper.GetCache(key) as TaskCacheItem<T>;
-                T result;
-                 result = default(T);
-                T newResult;
-                newResult = default(T);
+                T result = default(T);
                 if (cacheItem == null)
                 {
                     cacheItem = new TaskCacheItem<T>();
                     cacheItem.TaskObject = Task.Run(() =>
                     {
                         cacheItem.DataTime = DateTime.Now;
-                        newResult = function();
-                        return newResult;
+                        return function();
                     });
 
                     // Exceptions from function surface here as AggregateException, so nothing is
@@ -89,8 +84,7 @@ namespace FensaZo.Common
                                 cacheItem.TaskObject = Task.Run(() =>
                                 {
                                     cacheItem.DataTime = DateTime.Now;
-                                    newResult =function();
-                                    return newResult;
+                                    return function();
                                 });
                             }
                         }

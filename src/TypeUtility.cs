@@ -35,7 +35,7 @@ namespace FensaZo.Common
         public static void SetPropertiesValue<T>(T t, string propertyName, object value)
         {
             Type type = t.GetType();
-            var property = (type.GetProperties()).FirstOrDefault(it => it.Name == propertyName);
+            var property = type.GetProperties().FirstOrDefault(it => it.Name == propertyName);
             if (property != null)
                 property.SetValue(t, value);
         }

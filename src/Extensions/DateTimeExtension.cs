@@ -16,8 +16,7 @@ namespace FensaZo.Common.Extensions
         /// </summary>
         public static DateTime FromTimestamp(this DateTime dateTime, long timestamp)
         {
-            dateTime= DateTimeOffset.FromUnixTimeSeconds(timestamp).LocalDateTime;
-            return dateTime;
+            return DateTimeOffset.FromUnixTimeSeconds(timestamp).LocalDateTime;
         }
     }
 }

@@ -173,7 +173,6 @@ namespace Go.Common.Tools
             var raw = new MemoryStream();
             long? rawBytesNum = 0;
             string contentEncoding = "";
-            CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
 
             // One reusable buffer of tunkSize bytes. Each progress callback receives the bytes
             // read so far and the Content-Length total.
@@ -184,7 +183,7 @@ namespace Go.Common.Tools
                 // holds its initial 0.
                 if (rawBytesNum == 0)
                 {
-                    rawBytesNum = message.Content.Headers.ContentLength; ;
+                    rawBytesNum = message.Content.Headers.ContentLength;
                     contentEncoding = message.Content.Headers.ContentEncoding.FirstOrDefault();
                 }
 
