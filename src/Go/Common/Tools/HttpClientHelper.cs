@@ -176,7 +176,7 @@ namespace Go.Common.Tools
 
             // One reusable buffer of tunkSize bytes. Each progress callback receives the bytes
             // read so far and the Content-Length total.
-            byte[] by = new byte[tunkSize];
+            byte[] buffer = new byte[tunkSize];
             request.AdvancedResponseWriter = (message, r) =>
             {
                 // Length and encoding are captured only on the first call, while rawBytesNum still
@@ -192,10 +192,10 @@ namespace Go.Common.Tools
                 // completion relies on the server sending that header.
                 while (raw.Length < rawBytesNum)
                 {
-                    int length = rawStream.Read(by, 0, tunkSize);
+                    int length = rawStream.Read(buffer, 0, tunkSize);
                     if (length > 0)
                     {
-                        raw.Write(by, 0, length);
+                        raw.Write(buffer, 0, length);
                         if (action != null)
                         {
                             // Example: a 20000-byte body with the default 8000-byte chunk reports
